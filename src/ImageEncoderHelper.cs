@@ -4,7 +4,6 @@ using Emby.Drawing;
 using Emby.Drawing.LibVips;
 using Emby.Drawing.Skia;
 using CyvaVio.Implementations;
-using MediaBrowser.Common;
 using MediaBrowser.Common.Configuration;
 using MediaBrowser.Common.Net;
 using MediaBrowser.Controller.Drawing;

@@ -55,7 +55,37 @@ namespace CyvaVio.Implementations.HttpServer.KestrelHost
 
         public void Log<TState>(Microsoft.Extensions.Logging.LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
         {
+            if (_logger == null)
+            {
+                return;
+            }
 
+            var message = formatter(state, exception);
+            switch (logLevel)
+            {
+                case Microsoft.Extensions.Logging.LogLevel.Trace:
+                case Microsoft.Extensions.Logging.LogLevel.Debug:
+                    _logger.Debug(message);
+                    break;
+                case Microsoft.Extensions.Logging.LogLevel.Information:
+                    _logger.Info(message);
+                    break;
+                case Microsoft.Extensions.Logging.LogLevel.Warning:
+                    _logger.Warn(message);
+                    break;
+                case Microsoft.Extensions.Logging.LogLevel.Error:
+                case Microsoft.Extensions.Logging.LogLevel.Critical:
+                    if (exception != null)
+                    {
+                        _logger.ErrorException(message, exception);
+                    }
+                    else
+                    {
+                        _logger.Error(message);
+                    }
+
+                    break;
+            }
         }
     }
 }

@@ -132,7 +132,7 @@ namespace CyvaVio.Implementations.HttpServer.KestrelHost
             {
                 return false;
             }
-            else if (_environmentInfo.OperatingSystem == MediaBrowser.Model.System.OperatingSystem.BSD)
+            else if (_environmentInfo.OperatingSystem == MediaBrowser.Model.System.OperatingSystem.Bsd)
             {
                 return false;
             }

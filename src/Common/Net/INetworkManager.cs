@@ -1,0 +1,6 @@
+namespace MediaBrowser.Common.Net
+{
+    public interface INetworkManager
+    {
+    }
+}

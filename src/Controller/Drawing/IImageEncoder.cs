@@ -1,0 +1,6 @@
+namespace MediaBrowser.Controller.Drawing
+{
+    public interface IImageEncoder
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace MediaBrowser.Controller.IO
+{
+    public interface IIOManager
+    {
+    }
+}

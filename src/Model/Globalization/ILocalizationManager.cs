@@ -1,0 +1,6 @@
+namespace MediaBrowser.Model.Globalization
+{
+    public interface ILocalizationManager
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace MediaBrowser.Model.IO
+{
+    public interface IStreamHelper
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace MediaBrowser.Model.Logging
+{
+    public interface ILogManager
+    {
+        ILogger GetLogger(string name);
+
+        void AddConsoleOutput();
+    }
+}

@@ -1,0 +1,10 @@
+namespace MediaBrowser.Model.Logging
+{
+    public enum LogSeverity
+    {
+        Debug,
+        Info,
+        Warn,
+        Error
+    }
+}

@@ -1,0 +1,6 @@
+namespace MediaBrowser.Model.System
+{
+    public interface ISystemEvents
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace MediaBrowser.Model.System
+{
+    public enum OperatingSystem
+    {
+        Windows,
+        Linux,
+        Osx,
+        Bsd,
+        Android
+    }
+}
