@@ -1,0 +1,32 @@
+using System;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace CyvaVio.Tests
+{
+    public sealed class WebSocketTests
+    {
+        [Fact]
+        public void MessagesAreLoggedAndDisposingTheAppHostEndsTheConnection()
+        {
+            var host = new TestAppHost();
+            host.Start();
+            using var client = new ClientWebSocket();
+            client.ConnectAsync(new Uri($"ws://localhost:{host.Port}/socket"), CancellationToken.None).Wait();
+            client.SendAsync(Encoding.UTF8.GetBytes("hello"), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+            for (var i = 0; i < 50 && !TestAppHost.ReadLog(host.DataPath).Contains("Web socket message of 5 bytes"); i++)
+            {
+                Thread.Sleep(100);
+            }
+
+            var receive = client.ReceiveAsync(new byte[16], CancellationToken.None);
+            host.Dispose();
+
+            Assert.Contains("Web socket message of 5 bytes", TestAppHost.ReadLog(host.DataPath));
+            Assert.True(SpinWait.SpinUntil(() => receive.IsCompleted, 5000));
+            Assert.NotEqual(WebSocketState.Open, client.State);
+        }
+    }
+}
