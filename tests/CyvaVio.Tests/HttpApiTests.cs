@@ -34,8 +34,8 @@ namespace CyvaVio.Tests
 
             var log = TestAppHost.ReadLog(host.DataPath);
             Assert.Contains("route failed", log);
-            // Kestrel's own request lines come through CustomLogger.
-            Assert.Contains("Request finished HTTP/1.1 POST", log);
+            // Kestrel's own start-up lines come through CustomLogger.
+            Assert.Contains("Debug HttpServer: Hosting started", log);
         }
 
         [Fact]

@@ -198,6 +198,8 @@ namespace CyvaVio.Implementations.HttpServer.KestrelHost
                     // CustomLoggerProvider.
                     logging.ClearProviders();
                     logging.AddProvider(new CustomLoggerProvider(_logger));
+                    // Lets Kestrel's debug messages, its start-up lines among them, reach CustomLogger.
+                    logging.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Debug);
                 })
                 .UseSockets(ConfigureSocketTransportOptions)
                 .UseStartup<KestrelStartup>()
