@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -22,10 +23,12 @@ namespace CyvaVio.Tests
             }
 
             var receive = client.ReceiveAsync(new byte[16], CancellationToken.None);
+            var stopwatch = Stopwatch.StartNew();
             host.Dispose();
 
             Assert.Contains("Web socket message of 5 bytes", TestAppHost.ReadLog(host.DataPath));
             Assert.True(SpinWait.SpinUntil(() => receive.IsCompleted, 5000));
+            Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(5));
             Assert.NotEqual(WebSocketState.Open, client.State);
         }
     }
