@@ -54,7 +54,8 @@ namespace CyvaVio.Tests
             using var host = new TestAppHost($"<HttpsPortNumber>{httpsPort}</HttpsPortNumber><CertificatePath>{pfxPath}</CertificatePath><CertificatePassword>secret</CertificatePassword>");
             host.Start();
             using var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator };
-            using var client = new HttpClient(handler);
+            // Offered HTTP/2, the server keeps to HTTP/1.1 on Linux, as KestrelListener decides.
+            using var client = new HttpClient(handler) { DefaultRequestVersion = HttpVersion.Version20 };
 
             var response = client.PostAsync($"https://localhost:{httpsPort}/System/Shutdown", null).Result;
 

@@ -55,11 +55,6 @@ namespace CyvaVio.Implementations.HttpServer.KestrelHost
 
         public void Log<TState>(Microsoft.Extensions.Logging.LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
         {
-            if (_logger == null)
-            {
-                return;
-            }
-
             var message = formatter(state, exception);
             switch (logLevel)
             {
