@@ -11,6 +11,11 @@ namespace CyvaVio.Implementations.Services
         /// </summary>
         public static ReadOnlySpan<char> GetSanitizedPathInfo(ReadOnlySpan<char> pathInfo, ref string sanitizedPath)
         {
+            if (!pathInfo.Contains("//", StringComparison.Ordinal) && (pathInfo.Length < 2 || pathInfo[^1] != '/'))
+            {
+                return pathInfo;
+            }
+
             var builder = new StringBuilder(pathInfo.Length);
             foreach (var c in pathInfo)
             {
@@ -23,11 +28,6 @@ namespace CyvaVio.Implementations.Services
             if (builder.Length > 1 && builder[builder.Length - 1] == '/')
             {
                 builder.Length--;
-            }
-
-            if (builder.Length == pathInfo.Length)
-            {
-                return pathInfo;
             }
 
             sanitizedPath = builder.ToString();
