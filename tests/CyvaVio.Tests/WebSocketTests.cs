@@ -14,6 +14,13 @@ namespace CyvaVio.Tests
         {
             var host = new TestAppHost();
             host.Start();
+            using (var closing = new ClientWebSocket())
+            {
+                closing.ConnectAsync(new Uri($"ws://localhost:{host.Port}/socket"), CancellationToken.None).Wait();
+                Assert.True(closing.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).Wait(5000));
+                Assert.Equal(WebSocketCloseStatus.NormalClosure, closing.CloseStatus);
+            }
+
             using var client = new ClientWebSocket();
             client.ConnectAsync(new Uri($"ws://localhost:{host.Port}/socket"), CancellationToken.None).Wait();
             client.SendAsync(Encoding.UTF8.GetBytes("hello"), WebSocketMessageType.Text, true, CancellationToken.None).Wait();

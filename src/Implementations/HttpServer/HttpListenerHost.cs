@@ -81,13 +81,35 @@ namespace CyvaVio.Implementations.HttpServer
             socket.OnReceiveBytes = bytes => _logger.Info("Web socket message of {0} bytes from {1}", bytes.Length, e.RemoteAddress);
             socket.Closed += (sender, args) =>
             {
+                bool kept;
                 lock (_webSockets)
                 {
-                    _webSockets.Remove(socket);
+                    kept = _webSockets.Remove(socket);
                 }
 
                 _logger.Info("Web socket from {0} closed", e.RemoteAddress);
+
+                // Dispose sends the close frame back; a socket that Dispose below took is
+                // already being ended there.
+                if (kept)
+                {
+                    DisposeSocket(socket);
+                }
             };
+        }
+
+        private void DisposeSocket(IWebSocket socket)
+        {
+            try
+            {
+                socket.Dispose();
+            }
+            catch (Exception ex)
+            {
+                // A socket whose receive was cancelled, or whose client went away, is aborted;
+                // the close handshake then fails.
+                _logger.Debug("Web socket closed without handshake: {0}", ex.GetBaseException().Message);
+            }
         }
 
         public void Dispose()
@@ -96,20 +118,12 @@ namespace CyvaVio.Implementations.HttpServer
             lock (_webSockets)
             {
                 sockets = new List<IWebSocket>(_webSockets);
+                _webSockets.Clear();
             }
 
             foreach (var socket in sockets)
             {
-                try
-                {
-                    socket.Dispose();
-                }
-                catch (Exception ex)
-                {
-                    // Its receive has just been cancelled, which aborts the socket; the close
-                    // handshake then fails.
-                    _logger.Debug("Web socket closed without handshake: {0}", ex.GetBaseException().Message);
-                }
+                DisposeSocket(socket);
             }
 
             _listener.Dispose();
