@@ -33,7 +33,9 @@ namespace CyvaVio.Tests
             var stopwatch = Stopwatch.StartNew();
             host.Dispose();
 
-            Assert.Contains("Web socket message of 5 bytes", TestAppHost.ReadLog(host.DataPath));
+            var log = TestAppHost.ReadLog(host.DataPath);
+            Assert.Contains("Web socket message of 5 bytes", log);
+            Assert.DoesNotContain("Web socket closed without handshake", log);
             Assert.True(SpinWait.SpinUntil(() => receive.IsCompleted, 5000));
             Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(5));
             Assert.NotEqual(WebSocketState.Open, client.State);

@@ -106,8 +106,7 @@ namespace CyvaVio.Implementations.HttpServer
             }
             catch (Exception ex)
             {
-                // A socket whose receive was cancelled, or whose client went away, is aborted;
-                // the close handshake then fails.
+                // A socket whose client went away fails the close handshake.
                 _logger.Debug("Web socket closed without handshake: {0}", ex.GetBaseException().Message);
             }
         }

@@ -310,7 +310,12 @@ namespace CyvaVio.Implementations.HttpServer.KestrelHost
             if (dispose)
             {
                 CancelToken();
-                WebSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Closed by server", System.Threading.CancellationToken.None).Wait();
+
+                // The cancel aborts a pending receive, and a closed or aborted socket can't close.
+                if (WebSocket.State == System.Net.WebSockets.WebSocketState.Open || WebSocket.State == System.Net.WebSockets.WebSocketState.CloseReceived)
+                {
+                    WebSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Closed by server", System.Threading.CancellationToken.None).Wait();
+                }
             }
         }
 
