@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using CyvaVio.Support;
@@ -116,7 +117,11 @@ namespace CyvaVio
                 commandLineArgs.Add("-noautorunwebapp");
             }
 
-            var arguments = string.Join(" ", commandLineArgs.ToArray());
+            // An argument with a space or a quote is quoted, and its quotes and the backslashes
+            // before them escaped, so that it reaches the new process whole.
+            var arguments = string.Join(" ", commandLineArgs.Select(arg => arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '\t', '"' }) < 0
+                ? arg
+                : "\"" + Regex.Replace(Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\""));
 
             return (filename, arguments);
         }

@@ -98,5 +98,27 @@ namespace CyvaVio.Tests
             Assert.True(process.WaitForExit(15000));
             Assert.Equal(3, process.ExitCode);
         }
+
+        [Fact]
+        public void RestartStartsTheProgramAgainWithArgumentsThatHoldASpace()
+        {
+            var dataPath = Path.Combine(TestAppHost.NewFolder(), "program data");
+            var port = TestAppHost.FreePort();
+            TestAppHost.WriteConfig(dataPath, port);
+            var pidFile = Path.Combine(dataPath, "cyvavio.pid");
+
+            using var process = Start(dataPath, "-pidfile", pidFile);
+            process.StandardOutput.ReadToEndAsync();
+            WaitForHttp(port);
+            Client.PostAsync($"http://localhost:{port}/System/Restart", null).Wait();
+
+            // The new process starts 60 s after the old one stopped, on the same folder and port.
+            Assert.True(process.WaitForExit(90000));
+            WaitForHttp(port);
+            using var restarted = Process.GetProcessById(int.Parse(File.ReadAllText(pidFile)));
+            Assert.NotEqual(process.Id, restarted.Id);
+            Process.Start("kill", "-TERM " + restarted.Id).WaitForExit();
+            Assert.True(restarted.WaitForExit(15000));
+        }
     }
 }
