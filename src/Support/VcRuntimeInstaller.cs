@@ -50,7 +50,8 @@ namespace CyvaVio.Support
                 {
                     string subkeyName = string.Format(CultureInfo.InvariantCulture, @"SOFTWARE\{0}Microsoft\VisualStudio\14.0\VC\Runtimes\{1}", keyName, architecture);
 
-                    RegistryKey registrySubKey1 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default).OpenSubKey(subkeyName);
+                    using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
+                    using RegistryKey registrySubKey1 = baseKey.OpenSubKey(subkeyName);
                     if (registrySubKey1 is not null)
                     {
                         var valueNames = registrySubKey1.GetValueNames().ToList();
@@ -110,6 +111,7 @@ namespace CyvaVio.Support
             var startInfo = new ProcessStartInfo
             {
                 FileName = exe,
+                Arguments = "/install /quiet /norestart",
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden,
                 ErrorDialog = false
@@ -117,7 +119,8 @@ namespace CyvaVio.Support
 
             logger.Info("Running {0}", startInfo.FileName);
 
-            // The installer runs with no arguments. Startup waits for it to exit.
+            // The installer runs without UI and without restarting Windows. Startup waits for it
+            // to exit.
             using var process = Process.Start(startInfo);
 
             try
@@ -128,6 +131,9 @@ namespace CyvaVio.Support
             {
                 logger.ErrorException("InstallVcredist", ex);
             }
+
+            File.Delete(tmp);
+            File.Delete(exe);
         }
     }
 }
