@@ -38,6 +38,7 @@ namespace CyvaVio.MacOS
         internal static extern void objc_msgSend_retVoid(IntPtr target, IntPtr selector);
 
         [DllImport(CoreFoundationLibrary, EntryPoint = "objc_msgSend")]
+        [return: MarshalAs(UnmanagedType.I1)]
         internal static extern bool objc_msgSend_retBool_IntPtr_IntPtr_IntPtr(IntPtr target, IntPtr selector, IntPtr param1, IntPtr param2, IntPtr param3);
 
         public static IntPtr CreateCFString(string aString)
