@@ -41,7 +41,7 @@ namespace CyvaVio
                     || singleInstance.CanRun(appFilePath, 5000))
                 {
                     // Registered before anything below can open a database.
-                    SQLitePCLEx.raw.SetProvider(new SQLitePCLEx.SQLite3Provider_sqlite3());
+                    SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_sqlite3());
 
                     var programDataPath = startupOptions.GetOption("-programdata");
 
