@@ -73,10 +73,7 @@ namespace CyvaVio
         {
             string defaultDirectory = options.GetOption("-defaultdirectory");
             ManagedFileSystem fileSystem = null;
-            bool enableUnixFileSystem = true;
-
-            const bool enableUnixFileSystem2 = false;
-            enableUnixFileSystem = enableUnixFileSystem2;
+            bool enableUnixFileSystem = false;
 
             // OperatingSystem holds a single value, so at most one of these branches runs. Any
             // other system falls through to the managed file system below.
