@@ -92,8 +92,8 @@ namespace CyvaVio
                     if (_restartOnShutdown)
                     {
                         Thread.Sleep(environmentInfo.OperatingSystem == MediaBrowser.Model.System.OperatingSystem.Windows ? 10000 : 60000);
-                        var processArguments = GetRestartCommandLine();
-                        Process.Start(processArguments.Item1, processArguments.Item2);
+                        var restartCommandLine = GetRestartCommandLine();
+                        Process.Start(restartCommandLine.Command, restartCommandLine.Arguments);
                     }
                 }
             }
@@ -105,7 +105,7 @@ namespace CyvaVio
         /// Relaunches the current executable with the original arguments. "-noautorunwebapp" is
         /// added only once, compared case-insensitively, so repeated restarts do not stack it.
         /// </summary>
-        public static (string, string) GetRestartCommandLine()
+        public static (string Command, string Arguments) GetRestartCommandLine()
         {
             var module = Process.GetCurrentProcess().MainModule;
             var filename = module.FileName;
