@@ -65,13 +65,13 @@ namespace CyvaVio.Implementations.HttpServer.KestrelHost
             INetworkManager networkManager,
             IFileSystem fileSystem,
             IStreamHelper streamHelper,
-            IIOManager iOManager,
+            IIOManager ioManager,
             IEnvironmentInfo environmentInfo)
         {
             _networkManager = networkManager;
             _fileSystem = fileSystem;
             _streamHelper = streamHelper;
-            _ioManager = iOManager;
+            _ioManager = ioManager;
             _config = config;
             _logManager = logManager;
 
@@ -242,15 +242,15 @@ namespace CyvaVio.Implementations.HttpServer.KestrelHost
 
         public async Task ProcessHttpContext(HttpContext context)
         {
-            var builderRequest = context.Request;
+            var request = context.Request;
             var cancellationToken = context.RequestAborted;
             var httpReq = new NetCoreRequest(context, _networkManager, _fileSystem, _streamHelper, _ioManager, _logManager, cancellationToken);
             string? sanitizedPath = null;
             // The route is resolved before the web socket check, so both paths get a request
-            // initialised with localPath. localPath may be null when no route matches, and
+            // initialised with restPath. restPath may be null when no route matches, and
             // GetSanitizedPathInfo may fill sanitizedPath.
-            RestPath? localPath = ServiceController().GetRestPathForRequest(httpReq.HttpMethod.AsSpan(), ServiceHandler.GetSanitizedPathInfo(httpReq.PathInfo.AsSpan(), ref sanitizedPath));
-            httpReq.Init(localPath);
+            RestPath? restPath = ServiceController().GetRestPathForRequest(httpReq.HttpMethod.AsSpan(), ServiceHandler.GetSanitizedPathInfo(httpReq.PathInfo.AsSpan(), ref sanitizedPath));
+            httpReq.Init(restPath);
 
             if (context.WebSockets.IsWebSocketRequest)
             {
@@ -258,15 +258,14 @@ namespace CyvaVio.Implementations.HttpServer.KestrelHost
                 return;
             }
 
-            var scheme = builderRequest.Host.Host;
-            var path = builderRequest.Path;
+            var path = request.Path;
             var url = UriHelper.BuildAbsolute(
-                builderRequest.Scheme,
-                builderRequest.Host,
-                builderRequest.PathBase,
-                builderRequest.Path,
-                builderRequest.QueryString);
-            await RequestHandler(httpReq, localPath, url, path.Value, sanitizedPath, cancellationToken).ConfigureAwait(false);
+                request.Scheme,
+                request.Host,
+                request.PathBase,
+                request.Path,
+                request.QueryString);
+            await RequestHandler(httpReq, restPath, url, path.Value, sanitizedPath, cancellationToken).ConfigureAwait(false);
         }
 
         private async Task ProcessWebSocketRequest(HttpContext ctx, IRequest httpReq)
