@@ -35,9 +35,7 @@ namespace CyvaVio.Support
         /// </summary>
         private static async Task InstallVcredist2017IfNeeded(IHttpClient httpClient, MediaBrowser.Model.Logging.ILogger logger)
         {
-            var is64BitProcess = Environment.Is64BitProcess;
-
-            var architecture = is64BitProcess ? "x64" : "x86";
+            var architecture = Environment.Is64BitProcess ? "x64" : "x86";
             var vcUrl = $"https://aka.ms/vs/17/release/vc_redist.{architecture}.exe";
 
             try
@@ -51,20 +49,20 @@ namespace CyvaVio.Support
                     string subkeyName = string.Format(CultureInfo.InvariantCulture, @"SOFTWARE\{0}Microsoft\VisualStudio\14.0\VC\Runtimes\{1}", keyName, architecture);
 
                     using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
-                    using RegistryKey registrySubKey1 = baseKey.OpenSubKey(subkeyName);
-                    if (registrySubKey1 is not null)
+                    using RegistryKey subKey = baseKey.OpenSubKey(subkeyName);
+                    if (subKey is not null)
                     {
-                        var valueNames = registrySubKey1.GetValueNames().ToList();
+                        var valueNames = subKey.GetValueNames().ToList();
 
                         if (valueNames.Contains("Installed") && valueNames.Contains("Bld"))
                         {
                             // Values that are not DWORDs make these casts throw. That exception is
                             // caught below and skips installation entirely.
-                            if ((int)registrySubKey1.GetValue("Installed") != 0)
+                            if ((int)subKey.GetValue("Installed") != 0)
                             {
-                                var vsVersion1 = (int)registrySubKey1.GetValue("Bld");
-                                logger.Info("Installed C++ Build Number: {0}", vsVersion1);
-                                vsVersion = Math.Max(vsVersion, vsVersion1);
+                                var build = (int)subKey.GetValue("Bld");
+                                logger.Info("Installed C++ Build Number: {0}", build);
+                                vsVersion = Math.Max(vsVersion, build);
                             }
                         }
                     }
