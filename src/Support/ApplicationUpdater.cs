@@ -124,7 +124,7 @@ namespace CyvaVio.Support
             string updaterProgramDataPath = Path.Combine(Path.GetTempPath(), "cyvavio-updater");
             Directory.CreateDirectory(updaterProgramDataPath);
             logger.Info("Copying updater to temporary location");
-            CopyDirectory(Path.Combine(appPaths.ProgramSystemPath), updaterProgramDataPath);
+            CopyDirectory(appPaths.ProgramSystemPath, updaterProgramDataPath);
 
             string updaterPath = Path.Combine(updaterProgramDataPath, "CyvaVio.Updater");
 
@@ -137,12 +137,12 @@ namespace CyvaVio.Support
 
             // The updater reads its arguments by position: archive, program directory, restart
             // file, log directory. Each is wrapped in quotes so paths with spaces stay whole.
-            var waitParams = string.Format(CultureInfo.InvariantCulture, "\"{0}\" \"{1}\" \"{2}\" \"{3}\"", archive, appPaths.ProgramSystemPath, restartHelperPath, logPath);
+            var updaterArguments = string.Format(CultureInfo.InvariantCulture, "\"{0}\" \"{1}\" \"{2}\" \"{3}\"", archive, appPaths.ProgramSystemPath, restartHelperPath, logPath);
 
             var startInfo = new ProcessStartInfo
             {
                 FileName = updaterPath,
-                Arguments = waitParams,
+                Arguments = updaterArguments,
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 ErrorDialog = false,
