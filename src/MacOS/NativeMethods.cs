@@ -50,13 +50,13 @@ namespace CyvaVio.MacOS
         /// The array is pinned only during the call. With null callbacks, the elements are stored
         /// without being retained, so they must outlive the array. The caller releases the array.
         /// </summary>
-        public static IntPtr CreateCFArray(IntPtr[] objectes)
+        public static IntPtr CreateCFArray(IntPtr[] objects)
         {
             unsafe
             {
-                fixed (IntPtr* pObjectes = objectes)
+                fixed (IntPtr* pObjects = objects)
                 {
-                    return CFArrayCreate(IntPtr.Zero, (IntPtr)pObjectes, objectes.Length, IntPtr.Zero);
+                    return CFArrayCreate(IntPtr.Zero, (IntPtr)pObjects, objects.Length, IntPtr.Zero);
                 }
             }
         }
