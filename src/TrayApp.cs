@@ -44,7 +44,7 @@ namespace CyvaVio
         /// <summary>
         /// For a given culture string, return the string with normalized casing.
         /// </summary>
-        private static string GetResourceFilename(string culture)
+        private static string NormalizeCulture(string culture)
         {
             string[] dashSplit = culture.Split('-');
             if (dashSplit.Length == 2)
@@ -67,7 +67,7 @@ namespace CyvaVio
                 language = "en-us";
             }
 
-            language = GetResourceFilename(language);
+            language = NormalizeCulture(language);
 
             var trayPath = Path.Combine(_appPaths.ProgramSystemPath, "embytray");
 
