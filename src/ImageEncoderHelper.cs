@@ -54,9 +54,7 @@ namespace CyvaVio
             {
                 try
                 {
-                    var enc = new SkiaEncoder(logManager.GetLogger("Skia"), imageProcessor, appPaths, httpClient, fileSystem, localizationManager, environment);
-
-                    list.Add(enc);
+                    list.Add(new SkiaEncoder(logManager.GetLogger("Skia"), imageProcessor, appPaths, httpClient, fileSystem, localizationManager, environment));
                     requiresTranscodingEncoders = true;
                 }
                 catch (Exception ex)
@@ -71,8 +69,7 @@ namespace CyvaVio
             {
                 try
                 {
-                    var enc = new LibVipsImageProcessor(logManager.GetLogger("libvips"), imageProcessor, fileSystem, appPaths);
-                    list.Add(enc);
+                    list.Add(new LibVipsImageProcessor(logManager.GetLogger("libvips"), imageProcessor, fileSystem, appPaths));
                     requiresTranscodingEncoders = true;
                 }
                 catch
