@@ -24,13 +24,7 @@ namespace CyvaVio.Support
 
             try
             {
-                var useMutex = true;
-                if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
-                {
-                    useMutex = false;
-                }
-
-                if (useMutex)
+                if (!RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
                 {
                     mutex = new Mutex(false, mutexId, out _);
                 }
